@@ -6,6 +6,8 @@ using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(StilettoMelonMod.Plugin), "StilettoMelonMod", "1.0.0", null)]
+
 namespace StilettoMelonMod;
 
 public class Plugin : MelonMod
