@@ -56,10 +56,10 @@ public class Plugin : MelonMod
 
     public override void OnSceneWasLoaded(int buildIndex, string sceneName)
     {
-        // A scene load forces an immediate scan and clears the held-button state, so a button
-        // still held across the load does not count as a fresh press.
+        // A scene load forces an immediate scan and marks the button as held, so a button still
+        // held across the load does not count as a fresh press.
         nextScan = 0f;
-        anyPressed = false;
+        anyPressed = true;
         UpgradeAll();
     }
 

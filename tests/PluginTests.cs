@@ -153,6 +153,7 @@ public class PluginTests : IDisposable
         MeleeWeaponWrapper knife = Knife("Stiletto Knife", true, "BladeCollider");
         MeleeWeaponWrapper spare = Knife("Stiletto Knife", true, "BladeCollider");
         mod.OnSceneWasLoaded(0, "Level");
+        Frames(1);
         Collider collider = BladeCollider(knife);
         Transform blade = knife.transform.Find("StilettoBlade");
         Quaternion folded = Quaternion.Euler(180f, 0f, 0f);
@@ -183,6 +184,23 @@ public class PluginTests : IDisposable
         Time.deltaTime = 2f / 1400f;
         Frames(1);
         Assert.True(collider.enabled); // 5 degrees from open
+    }
+
+    [Fact]
+    public void ButtonHeldAcrossSceneLoadLeavesNewKnifeOpen()
+    {
+        inputs.RightSecondaryButtonState.Active = true;
+        Frames(1);
+        MeleeWeaponWrapper knife = Knife("Stiletto Knife", true, "BladeCollider");
+        mod.OnSceneWasLoaded(1, "Next");
+        Frames(1);
+        Assert.True(BladeCollider(knife).enabled);
+
+        inputs.RightSecondaryButtonState.Active = false;
+        Frames(1);
+        inputs.RightSecondaryButtonState.Active = true;
+        Frames(1);
+        Assert.False(BladeCollider(knife).enabled);
     }
 
     [Fact]
