@@ -3,6 +3,7 @@ using Il2Cpp;
 using Il2CppHurricaneVR.Framework.ControllerInput;
 using Il2CppHurricaneVR.Framework.Core;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 
@@ -138,7 +139,7 @@ public class Plugin : MelonMod
         for (int i = 0; node != null && i++ < 24; node = node.parent)
         {
             List<string> names = new List<string>();
-            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Component> comps = node.GetComponents<Component>();
+            Il2CppArrayBase<Component> comps = node.GetComponents<Component>();
             for (int ci = 0; ci < comps.Length; ci++)
             {
                 if (comps[ci] != null) names.Add(comps[ci].GetType().Name);
@@ -182,7 +183,7 @@ public class Plugin : MelonMod
 
     private static void DisableVisuals(Transform t)
     {
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Renderer> renderers = t.GetComponentsInChildren<Renderer>(true);
+        Il2CppArrayBase<Renderer> renderers = t.GetComponentsInChildren<Renderer>(true);
         for (int i = 0; i < renderers.Length; i++)
         {
             renderers[i].enabled = false;
@@ -191,7 +192,7 @@ public class Plugin : MelonMod
 
     private static bool HasBladeColliders(Transform source)
     {
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Collider> list = source.GetComponentsInChildren<Collider>(true);
+        Il2CppArrayBase<Collider> list = source.GetComponentsInChildren<Collider>(true);
         for (int i = 0; i < list.Length; i++)
         {
             string name = list[i].name;
@@ -225,7 +226,7 @@ public class Plugin : MelonMod
         }
 
         List<Collider> list = new List<Collider>();
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Collider> src = source.GetComponentsInChildren<Collider>(true);
+        Il2CppArrayBase<Collider> src = source.GetComponentsInChildren<Collider>(true);
         for (int i = 0; i < src.Length; i++)
         {
             string name = src[i].name;
@@ -247,7 +248,7 @@ public class Plugin : MelonMod
 
     private void UpgradeAll()
     {
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<MeleeWeaponWrapper> weapons = UnityEngine.Object.FindObjectsOfType<MeleeWeaponWrapper>();
+        Il2CppArrayBase<MeleeWeaponWrapper> weapons = UnityEngine.Object.FindObjectsOfType<MeleeWeaponWrapper>();
         for (int i = 0; i < weapons.Length; i++)
         {
             MeleeWeaponWrapper m = weapons[i];
