@@ -195,8 +195,7 @@ public class Plugin : MelonMod
         Il2CppArrayBase<Collider> list = source.GetComponentsInChildren<Collider>(true);
         for (int i = 0; i < list.Length; i++)
         {
-            string name = list[i].name;
-            if (IsMovingCollider(name))
+            if (IsMovingCollider(list[i].name))
             {
                 return true;
             }
@@ -206,10 +205,8 @@ public class Plugin : MelonMod
 
     private Transform BuildMovingBlade(Transform source, out Collider[] colliders)
     {
-        Transform parent = source.parent;
-
         Transform mover = new GameObject("StilettoBlade").transform;
-        mover.SetParent(parent, false);
+        mover.SetParent(source.parent, false);
         mover.localPosition = source.localPosition;
         mover.localRotation = DeployedRot;
         mover.localScale = Vector3.one;
@@ -229,8 +226,7 @@ public class Plugin : MelonMod
         Il2CppArrayBase<Collider> src = source.GetComponentsInChildren<Collider>(true);
         for (int i = 0; i < src.Length; i++)
         {
-            string name = src[i].name;
-            if (!IsMovingCollider(name))
+            if (!IsMovingCollider(src[i].name))
             {
                 continue;
             }
@@ -299,7 +295,7 @@ public class Plugin : MelonMod
         deployed.gameObject.SetActive(false);
         folded.gameObject.SetActive(false);
 
-        Blade blade = new Blade
+        blades.Add(new Blade
         {
             hinge = deployed,
             moving = moving,
@@ -307,8 +303,7 @@ public class Plugin : MelonMod
             colliders = colliders,
             wrapper = w,
             deployed = true,
-        };
-        blades.Add(blade);
+        });
 
         w.hasEvents = false;
 
