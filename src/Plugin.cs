@@ -108,13 +108,13 @@ public class Plugin : MelonMod
             // Colliders turn on only when the blade is meant to be open and within 6 degrees of
             // open, so a half-swung blade never hits anything. With Speed 1400 a full 180-degree
             // swing takes about 0.13 s, roughly eight frames at 60 fps.
-            bool colliders = blade.deployed && Quaternion.Angle(blade.moving.localRotation, DeployedRot) < ColliderEpsilon;
+            bool collidersOn = blade.deployed && Quaternion.Angle(blade.moving.localRotation, DeployedRot) < ColliderEpsilon;
             for (int ci = 0; ci < blade.colliders.Length; ci++)
             {
                 Collider c = blade.colliders[ci];
-                if (c != null && c.enabled != colliders)
+                if (c != null && c.enabled != collidersOn)
                 {
-                    c.enabled = colliders;
+                    c.enabled = collidersOn;
                 }
             }
         }
